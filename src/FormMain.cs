@@ -441,7 +441,7 @@ namespace TellaDex
 
             hashTable.Add("str_tip_1", "Detection to the main program is running, whether the immediate end");
             hashTable.Add("str_tip_2", "Tip");
-            hashTable.Add("str_tip_3", "new files, we recommend that you immediately upgrade");
+            hashTable.Add("str_tip_3", " new files, we recommend that you immediately upgrade");
             }
             else if ("zh-Hant" == str_lang)
             {
