@@ -198,7 +198,7 @@ namespace TellaDex.Tests
 
             Offer();
             Reopen();
-            Until(() => TextOf("lblInfo") == form.hashTable["lblInfo2"].ToString());
+            Assert.Equal(form.hashTable["lblInfo2"].ToString(), TextOf("lblInfo"));
             Assert.Equal(form.hashTable["btnCancel2"].ToString(), TextOf("btnCancel"));
             Assert.True(uiThread.IsAlive);
         }
@@ -308,6 +308,7 @@ namespace TellaDex.Tests
             File.WriteAllText(Config.APP_PATH + Config.CONFIG_FILE, "<client><hosts><host>update.host</host><webport>" + strPort + "</webport></hosts></client>");
             Assert.True(Config.loadConfigFile());
             Assert.Equal(strWebRoot, Config.webRoot);
+            Directory.Delete(Config.APP_PATH, true);
         }
 
         [Fact]
