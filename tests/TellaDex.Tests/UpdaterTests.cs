@@ -285,8 +285,19 @@ namespace TellaDex.Tests
             Click("btnCancel");
             Assert.True(uiThread.Join(10000));
 
-            // Mono names a process that it started itself after the whole path of its executable
-            Func<Process[]> started = () => Process.GetProcesses().Where(p => Path.GetFileName(p.ProcessName) == Config.MAIN_EXE).ToArray();
+            // Mono names a process that it started itself after the whole path of its executable;
+            // a process that exits while the list is read (the stand-in's own cp) has no name left
+            Func<Process[]> started = () => Process.GetProcesses().Where(p =>
+            {
+                try
+                {
+                    return Path.GetFileName(p.ProcessName) == Config.MAIN_EXE;
+                }
+                catch (InvalidOperationException)
+                {
+                    return false;
+                }
+            }).ToArray();
             Until(() => started().Length > 0);
             foreach (Process p in started())
             {
