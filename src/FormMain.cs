@@ -107,6 +107,10 @@ namespace TellaDex
         {
             try
             {
+                if (result == null)
+                {
+                    throw new Exception("连接服务器检查更新失败!");
+                }
                 List<UpdateNode> remoteUpdateList = Config.parseUpdateFile(result);
                 m_UpdateList = new List<UpdateNode>();
                 foreach (UpdateNode node in remoteUpdateList)
@@ -127,6 +131,7 @@ namespace TellaDex
             catch (Exception e)
             {
                 logger.AddErr(e, null);
+                lblInfo.Text = e.Message;
             }
         }
 

@@ -201,6 +201,11 @@ namespace TellaDex.Tests
             Assert.Equal(form.hashTable["lblInfo2"].ToString(), TextOf("lblInfo"));
             Assert.Equal(form.hashTable["btnCancel2"].ToString(), TextOf("btnCancel"));
             Assert.True(uiThread.IsAlive);
+
+            // the server does not answer: the check says so, not that the version is the latest
+            File.Delete(strServerPath + "update.xml");
+            Reopen();
+            Assert.Equal("连接服务器检查更新失败!", TextOf("lblInfo"));
         }
 
         [Fact]
