@@ -169,7 +169,8 @@ namespace TellaDex
 
         public static string getPathName(string name)
         {
-            return name.Substring(0, name.LastIndexOf('\\'));
+            int iPos = name.LastIndexOf('\\');
+            return iPos < 0 ? "" : name.Substring(0, iPos);
         }
         public static string getFileName(string name)
         {
