@@ -291,7 +291,7 @@ namespace TellaDex.Tests
             Assert.True(uiThread.Join(10000));
 
             // Mono names a process that it started itself after the whole path of its executable;
-            // a process that exits while the list is read (the stand-in's own cp) has no name left
+            // a process that exits while the list is read (such as the stand-in's short-lived helpers) has no name left
             Func<Process[]> started = () => Process.GetProcesses().Where(p =>
             {
                 try
