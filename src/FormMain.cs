@@ -146,7 +146,7 @@ namespace TellaDex
                 {
                     return;
                 }
-                string result = HttpRequest.SyncHttpReqeust(Config.webRoot + Config.REMOTE_UPDATE_FILE);
+                string result = HttpRequest.SyncHttpRequest(Config.webRoot + Config.REMOTE_UPDATE_FILE);
                 if(result == null)
                 {
                     return ;

@@ -45,7 +45,7 @@ namespace TellaDex
         /// <summary>
         /// 同步请求：返回内容，失败返回null
         /// </summary>
-        public static string SyncHttpReqeust(string url)
+        public static string SyncHttpRequest(string url)
         {
             return GetResponseText("GET", url);
         }
